@@ -259,6 +259,17 @@ namespace Piattaforma
             }
         }
 
+        public virtual ushort[] ReadHoldingRegisters(byte slaveAddress, ushort startAddress, ushort numberOfPoints)
+        {
+            // The base device has no link of its own: modbusFile and modbusSerial supply it.
+            throw new NotSupportedException();
+        }
+
+        public virtual void WriteMultipleRegisters(byte slaveAddress, ushort startAddress, ushort[] data)
+        {
+            throw new NotSupportedException();
+        }
+
         public virtual void _SaveAs(string filename) { }
 
         public virtual void _FirmwareUpgrade(string filename) { }

@@ -321,16 +321,14 @@ namespace Piattaforma
                     closeSerialPort(_port);
                     _port = null;
                     TimeSpan elapsed = DateTime.Now - start;
-                    // TimeSpan.Milliseconds is only the 0-999 component, not the total, so
-                    // durations of a second or more wrap.
-                    if (elapsed.Milliseconds >= totaltimeout) { ntry = 0; }
+                    if (elapsed.TotalMilliseconds >= totaltimeout) { ntry = 0; }
                 }
             }
             // Clears stale input only after a successful open. A run that took too long returns
             // null even if the port opened.
             if (_port != null && _port.IsOpen) { _port.DiscardInBuffer(); }
             TimeSpan t = DateTime.Now - start;
-            if (t.Milliseconds >= (totaltimeout * 2)) { closeSerialPort(_port); _port = null; return _port; } 
+            if (t.TotalMilliseconds >= (totaltimeout * 2)) { closeSerialPort(_port); _port = null; return _port; } 
 
             return _port;
         }

@@ -156,6 +156,8 @@ namespace Piattaforma.modbusControls
 
         void _device_ExceptionOccurred(object sender, EventArgs e)
         {
+            statusLabel1.ForeColor = Color.Red;
+            statusLabel1.Text = ((Piattaforma.Events.EventString)e).Message;
         }
 
         private void _device_StateChanged(object sender, EventArgs e)
