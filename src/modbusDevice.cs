@@ -186,10 +186,14 @@ namespace Piattaforma
         {
             // Duplicates are ignored. Additions are queued and applied by the polling worker at
             // the start of a cycle, so the worker does not alter the list while enumerating it.
-            if (!_modbuscontrols.Contains(control)
-              &&!_tobeadded.Contains(control))
+            // The queues are shared with the worker under lockThis.
+            lock (lockThis)
             {
-                _tobeadded.Add(control);
+                if (!_modbuscontrols.Contains(control)
+                  &&!_tobeadded.Contains(control))
+                {
+                    _tobeadded.Add(control);
+                }
             }
         }
 
@@ -197,9 +201,12 @@ namespace Piattaforma
         {
             // Only controls already in the live list are queued. A control still waiting in
             // _tobeadded is not dropped from that queue.
-            if (_modbuscontrols.Contains(control))
+            lock (lockThis)
             {
-                _toberemoved.Add(control);
+                if (_modbuscontrols.Contains(control))
+                {
+                    _toberemoved.Add(control);
+                }
             }
         }
 
@@ -233,8 +240,8 @@ namespace Piattaforma
         {
             try
             {
-                // Only an empty name opens the .etf picker. The upgrade is queued only if the user
-                // confirms and FileWorker is idle.
+                // Only an empty name opens the .etf picker. The upgrade is queued for the given or
+                // confirmed name when FileWorker is idle.
                 if (filename == "")
                 {
                     OpenFileDialog dlg = new OpenFileDialog();
@@ -245,12 +252,12 @@ namespace Piattaforma
                     if (dlg.ShowDialog() == DialogResult.OK)
                     {
                         filename = dlg.FileName;
-                        if (!FileWorker.IsBusy)
-                        {
-                            FileWorker.RunWorkerAsync(new String[] { "FirmwareUpgrade", filename });
-                        }
                     }
 
+                }
+                if (filename != "" && !FileWorker.IsBusy)
+                {
+                    FileWorker.RunWorkerAsync(new String[] { "FirmwareUpgrade", filename });
                 }
             }
             catch (Exception ex)
@@ -480,10 +487,10 @@ namespace Piattaforma
 
                         if (IsTimeout)
                         {
-                            // Waits 750 ms, then returns to POLLING. TIMEOUT counts as open, so
-                            // this happens unless the state changed during the wait.
+                            // Waits 750 ms, then returns to POLLING unless the state changed
+                            // during the wait (a pause, a stop or an upgrade).
                             Thread.Sleep(750);
-                            if (IsOpen)
+                            if (IsTimeout)
                             {
                                 State = Piattaforma.Interfaces.state.POLLING;
                             }
@@ -493,17 +500,20 @@ namespace Piattaforma
                         {
                             // Pending additions and removals are applied only here, on the worker,
                             // before ModbusControls is enumerated.
-                            foreach (Piattaforma.Interfaces.IModbusControl control in _tobeadded)
+                            lock (lockThis)
                             {
-                                ModbusControls.Add(control);
-                            }
-                            _tobeadded.Clear();
+                                foreach (Piattaforma.Interfaces.IModbusControl control in _tobeadded)
+                                {
+                                    ModbusControls.Add(control);
+                                }
+                                _tobeadded.Clear();
 
-                            foreach (Piattaforma.Interfaces.IModbusControl control in _toberemoved)
-                            {
-                                ModbusControls.Remove(control);
+                                foreach (Piattaforma.Interfaces.IModbusControl control in _toberemoved)
+                                {
+                                    ModbusControls.Remove(control);
+                                }
+                                _toberemoved.Clear();
                             }
-                            _toberemoved.Clear();
 
                             monitoraggio();
 

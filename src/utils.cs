@@ -187,12 +187,12 @@ namespace Piattaforma
         public static string safename(string filename)
         {
             int seq = 0;
-            // Adds " (n).gsm" after the whole name, removing the previous "(n)" marker first,
-            // until the name is unused.
+            // Adds " (n).gsm" after the whole given name, with the next n each time, until the
+            // name is unused.
+            string name = filename;
             while (File.Exists(filename))
             {
-                filename = filename.Replace("(" + seq + ")", "");
-                filename = filename + " (" + (++seq) + ").gsm";
+                filename = name + " (" + (++seq) + ").gsm";
             }
             return filename;
         }

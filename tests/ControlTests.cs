@@ -1,5 +1,8 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Piattaforma.Interfaces;
 using Piattaforma.modbusControls;
@@ -119,6 +122,19 @@ public class ControlTests
         device.Error("guasto");
         Assert.Equal("guasto", form.statusLabel1.Text);
         Assert.Equal(Color.Red, form.statusLabel1.ForeColor);
+
+        // Raised on another thread, progress and errors still change the shown form on its own.
+        form.Show();
+        int ui = Thread.CurrentThread.ManagedThreadId;
+        bool elsewhere = false;
+        EventHandler check = (s, e) => elsewhere |= Thread.CurrentThread.ManagedThreadId != ui;
+        form.TextChanged += check;
+        form.statusLabel1.TextChanged += check;
+        var worker = Task.Run(() => { device.fireProgressChanged(new ProgressChangedEventArgs(60, "Salvataggio")); device.Error("timeout"); });
+        Helpers.Until(() => worker.IsCompleted);
+        Assert.Equal("Salvataggio", form.Text);
+        Assert.Equal("timeout", form.statusLabel1.Text);
+        Assert.False(elsewhere);
 
         control.UpdateGui();
         Assert.True(form.isRead);

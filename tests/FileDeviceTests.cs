@@ -53,6 +53,13 @@ public class FileDeviceTests
         device.ResumePolling();
         Assert.Equal(state.POLLING, device.State);
 
+        // A pause during the wait after a timeout holds.
+        device.TimeoutHandler();
+        Pump(300);
+        device.PausePolling();
+        Pump(1000);
+        Assert.Equal(state.PAUSE, device.State);
+
         device.Close();
         Helpers.Until(() => device.IsOffline);
         lock (changes)
@@ -78,5 +85,33 @@ public class FileDeviceTests
         byte[] saved = File.ReadAllBytes(target);
         Assert.Equal(device.Size * 2, saved.Length);
         Assert.Equal(new byte[] { 1, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0x0B, 0x0A, 0, 0 }, saved.Take(14));
+
+        // The file worker pauses polling, and resumes it after a failed save and for a named
+        // firmware file.
+        var changes = new List<state>();
+        device.StateChanged += (s, e) => { lock (changes) changes.Add(((EventState)e).NewState); };
+        device.StartPolling();
+        Helpers.Until(() => device.IsPolling);
+        Helpers.Until(() => Ask(changes, 3, () => device.SaveAs(Path.Combine(target, "x.bin"))));
+        Helpers.Until(() => Ask(changes, 5, () => device.FirmwareUpgrade(Path.Combine(Path.GetTempPath(), "fw.etf"))));
+        Assert.Equal(new[] { state.POLLING, state.PAUSE, state.POLLING, state.PAUSE, state.POLLING }, changes.ToArray());
+        device.Close();
+        Helpers.Until(() => device.IsOffline);
+    }
+
+    /// <summary>FileWorker drops a request while it finishes the one before: asks again until the request has run.</summary>
+    static bool Ask(List<state> changes, int count, Action request)
+    {
+        lock (changes)
+        {
+            if (changes.Count == count - 2) request();
+            return changes.Count == count;
+        }
+    }
+
+    static void Pump(int milliseconds)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+        Helpers.Until(() => DateTime.Now >= end);
     }
 }

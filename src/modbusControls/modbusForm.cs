@@ -59,6 +59,9 @@ namespace Piattaforma.modbusControls
             {
                 components.Dispose();
             }
+            // Leaves the device's events, so a device that lives on neither keeps the form nor
+            // updates its disposed controls.
+            if (disposing) { Device = null; }
             base.Dispose(disposing);
         }
 
@@ -114,9 +117,9 @@ namespace Piattaforma.modbusControls
 
         private void InitializeCustom()
         {
-            // Device events are raised on whatever thread the device uses and their handlers touch
-            // toolstrip items directly; this turns off the cross-thread check that would otherwise
-            // throw.
+            // Device events are raised on whatever thread the device uses; their handlers move
+            // to the UI thread before they touch the form. The cross-thread check stays off for
+            // the whole application.
             CheckForIllegalCrossThreadCalls = false;
         }
 
@@ -126,6 +129,13 @@ namespace Piattaforma.modbusControls
             get { return _device; }
             set
             {
+                // The previous device stops updating this form.
+                if (_device != null)
+                {
+                    _device.ExceptionOccurred -= new EventHandler(_device_ExceptionOccurred);
+                    _device.ProgressChanged -= new EventHandler(_device_ProgressChanged);
+                    _device.StateChanged -= new EventHandler(_device_StateChanged);
+                }
                 _device = value;
 
                 if (_device != null)
@@ -156,6 +166,11 @@ namespace Piattaforma.modbusControls
 
         void _device_ExceptionOccurred(object sender, EventArgs e)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new EventHandler(_device_ExceptionOccurred), sender, e);
+                return;
+            }
             statusLabel1.ForeColor = Color.Red;
             statusLabel1.Text = ((Piattaforma.Events.EventString)e).Message;
         }
@@ -167,6 +182,12 @@ namespace Piattaforma.modbusControls
 
         private void _device_ProgressChanged(object sender, EventArgs e)
         {
+            // Raised on the device's worker thread, the update runs on the UI thread instead.
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new EventHandler(_device_ProgressChanged), sender, e);
+                return;
+            }
             // The cast assumes the device raises ProgressChanged with ProgressChangedEventArgs and
             // throws InvalidCastException otherwise. The percentage must be within the bar's 0-100
             // range or setting Value throws.

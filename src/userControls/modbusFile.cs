@@ -79,14 +79,20 @@ namespace Piattaforma.userControls
         {
             FileWorker.ReportProgress(0);
             BinaryWriter writer = new BinaryWriter(File.Open(filename, FileMode.Create));
-            for (int i = 0; i < _buffer.Length; i++)
+            try
             {
-                writer.Write(_buffer[i]);
-                // Progress is reported every 16 registers, as i*100/Size percent.
-                if ((i % 16) == 0)
-                    FileWorker.ReportProgress((i * 100) / Size);
+                for (int i = 0; i < _buffer.Length; i++)
+                {
+                    writer.Write(_buffer[i]);
+                    // Progress is reported every 16 registers, as i*100/Size percent.
+                    if ((i % 16) == 0)
+                        FileWorker.ReportProgress((i * 100) / Size);
+                }
             }
-            writer.Close();
+            finally
+            {
+                writer.Close();
+            }
             Source = "file://" + filename;
             // Reopening reloads the buffer from the file just written, so memory matches disk.
             Open();
@@ -99,15 +105,22 @@ namespace Piattaforma.userControls
             string cmd = args[0];
             string  Filename = args[1];
 
-            // Polling is paused during the save and resumed only if it was active or timed out.
+            // Polling is paused during the save and resumed only if it was active or timed out,
+            // also when the save fails.
             bool isPolling = (IsPolling || IsTimeout) ? true : false;
             PausePolling();
-            switch (cmd)
+            try
             {
-                case "SaveAs": _SaveAs(Filename); break;
+                switch (cmd)
+                {
+                    case "SaveAs": _SaveAs(Filename); break;
+                }
             }
-            if (isPolling)
-                ResumePolling();
+            finally
+            {
+                if (isPolling)
+                    ResumePolling();
+            }
         }
     }
 }
