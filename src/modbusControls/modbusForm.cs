@@ -129,7 +129,9 @@ namespace Piattaforma.modbusControls
             get { return _device; }
             set
             {
-                // The previous device stops updating this form.
+                // The previous device stops updating this form. Removing before adding also keeps
+                // one subscription per handler when the same device is assigned again, so each
+                // event still updates the status bar once.
                 if (_device != null)
                 {
                     _device.ExceptionOccurred -= new EventHandler(_device_ExceptionOccurred);
@@ -140,11 +142,6 @@ namespace Piattaforma.modbusControls
 
                 if (_device != null)
                 {
-                    // Removing before adding keeps one subscription per handler when the same
-                    // device is assigned again, so each event still updates the status bar once.
-                    _device.ExceptionOccurred -= new EventHandler(_device_ExceptionOccurred);
-                    _device.ProgressChanged -= new EventHandler(_device_ProgressChanged);
-                    _device.StateChanged -= new EventHandler(_device_StateChanged);
                     _device.ExceptionOccurred += new EventHandler(_device_ExceptionOccurred);
                     _device.ProgressChanged += new EventHandler(_device_ProgressChanged);
                     _device.StateChanged += new EventHandler(_device_StateChanged);
