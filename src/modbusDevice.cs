@@ -451,10 +451,10 @@ namespace Piattaforma
             }
 
             // 115 and 116 come from one request but are cached as separate one-word entries.
-            Cache.Remove((ushort)115);
-            Cache.Add((ushort)115, utils.sub(registers, 0, 1));
-            Cache.Remove((ushort)116);
-            Cache.Add((ushort)116, utils.sub(registers, 1, 1));
+            Cache.Remove(115);
+            Cache.Add(115, utils.sub(registers, 0, 1));
+            Cache.Remove(116);
+            Cache.Add(116, utils.sub(registers, 1, 1));
         }
 
         #endregion
