@@ -289,8 +289,8 @@ namespace Piattaforma
         private static SerialPort openSerialPort(string portname)
         {
             const int baudrate = 115200;
-            const int timeout = 250;    //ms seconds
-            const int totaltimeout = 500;    //ms seconds
+            const int timeout = 250;    //ms
+            const int totaltimeout = 500;    //ms
 
             int ntry = 3;
             SerialPort _port = null;
@@ -398,7 +398,7 @@ namespace Piattaforma
                 }
                 finally
                 {
-                    if (master != null) { ((IDisposable)master).Dispose(); }
+                    if (master != null) { master.Dispose(); }
                 }
             }
             finally
