@@ -177,7 +177,7 @@ namespace Piattaforma.modbusControls
                         Piattaforma.Interfaces.IModbusControl _control;
                         _control = (Piattaforma.Interfaces.IModbusControl)control;
                         b &= _control.isRead;
-                        if (b == false) break;
+                        if (!b) break;
                     }
                 }
 

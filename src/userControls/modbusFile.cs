@@ -107,7 +107,7 @@ namespace Piattaforma.userControls
 
             // Polling is paused during the save and resumed only if it was active or timed out,
             // also when the save fails.
-            bool isPolling = (IsPolling || IsTimeout) ? true : false;
+            bool isPolling = IsPolling || IsTimeout;
             PausePolling();
             try
             {
