@@ -28,7 +28,7 @@ namespace Piattaforma.modbusControls
 
         #endregion
 
-        #region acccessors
+        #region accessors
 
         [Category("modbus")]
         [Description("This is a modbusControl Property")]
